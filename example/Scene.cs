@@ -54,7 +54,11 @@ public sealed class Scene
                 if (words[7] == "unexplored") volume.MapModule = Child(room.transform, "Map Module");
                 break;
             case "monster": Monster(words[1], At(2), (EnemyParent.Difficulty)int.Parse(words[5], CultureInfo.InvariantCulture)); break;
-            case "move": Get<EnemyRigidbody>(1).transform.position = At(2); break; // wanders off its spawn point
+            case "move":
+                // A monster wanders off its spawn point with its rigidbody.
+                EnemyRigidbody body = Get<EnemyRigidbody>(1);
+                (body ? body.transform : things[words[1]].transform).position = At(2);
+                break;
             case "kill": Get<EnemyHealth>(1).Death(); break;
             case "disable": Get<EnemyParent>(1).EnableObject.SetActive(false); break;
             case "leave": UnityEngine.Object.Destroy(things[words[1]]); break;

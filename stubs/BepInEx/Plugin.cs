@@ -49,6 +49,9 @@ namespace BepInEx.Bootstrap
 
         public static void Start(string pluginPath, string configPath)
         {
+            // A fresh start of the game: only the plugins found now are loaded.
+            PluginInfos.Clear();
+            Plugins.Clear();
             ConfigPath = configPath;
             Directory.CreateDirectory(configPath);
             List<Type> types = new();
