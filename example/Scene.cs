@@ -114,8 +114,12 @@ public sealed class Scene
         icon.AddComponent<DirtFinderMapPlayer>();
         map.PlayerGraphicTransform = Child(icon.transform, "Graphic").transform;
         map.PlayerGraphicTransform.localScale = new Vector3(0.3f, 0.3f, 0.3f);
-        for (int floor = 0; floor < 3; floor++) map.Layers.Add(Child(world, "Layer " + floor).AddComponent<MapLayer>());
-        for (int floor = 0; floor < 3; floor++) map.Layers[floor].layer = floor;
+        for (int floor = 0; floor < 3; floor++)
+        {
+            MapLayer layer = Child(world, "Layer " + floor).AddComponent<MapLayer>();
+            layer.layer = floor;
+            map.Layers.Add(layer);
+        }
         map.LayerPositions = new[] { new Vector3(0, 0, 0), new Vector3(0, -0.5f, 0), new Vector3(0, -1, 0), new Vector3(0, -1.5f, 0) };
         map.OverLayerParent = Child(world, "Over Layer").transform;
         map.CustomObject = Child(root.transform, "Custom Object");

@@ -37,8 +37,10 @@ public sealed class ConfigFile
 
     internal void Reload()
     {
-        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) == lastWrite) return;
-        lastWrite = File.GetLastWriteTimeUtc(path);
+        if (!File.Exists(path)) return;
+        DateTime written = File.GetLastWriteTimeUtc(path);
+        if (written == lastWrite) return;
+        lastWrite = written;
         values = Read();
         foreach (ConfigEntryBase entry in entries)
             if (values.TryGetValue(entry.Definition, out string text)) entry.SetText(text);

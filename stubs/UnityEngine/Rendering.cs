@@ -94,7 +94,7 @@ public static class LayerMask
     {
         int mask = 0;
         foreach (string layerName in layerNames)
-            if (NameToLayer(layerName) >= 0) mask |= 1 << NameToLayer(layerName);
+            if (NameToLayer(layerName) is int layer and >= 0) mask |= 1 << layer;
         return mask;
     }
 }
