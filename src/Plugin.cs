@@ -70,11 +70,11 @@ public class Plugin : BaseUnityPlugin
         OutlineThickness = Config.Bind("Outlines", "Thickness", 1f,
             new ConfigDescription("Thickness of the outline around every dot. 0 = no outline, 1 = default.",
                                   new AcceptableValueRange<float>(0, 3)));
-        MonsterOutline = new ColorSetting(Config.Bind("Outlines", "Monsters", "auto",
+        MonsterOutline = new ColorSetting(Config.Bind("Outlines", "Monsters", ColorSetting.Auto,
             $"Outline color of monster dots. '{ColorSetting.Auto}' picks black or light gray, whichever stands out. {ColorHelp}"));
-        FriendOutline = new ColorSetting(Config.Bind("Outlines", "Friends alive", "auto",
+        FriendOutline = new ColorSetting(Config.Bind("Outlines", "Friends alive", ColorSetting.Auto,
             $"Outline color of living friends. '{ColorSetting.Auto}' picks black or light gray, whichever stands out. {ColorHelp}"));
-        DeadFriendOutline = new ColorSetting(Config.Bind("Outlines", "Friends dead", "auto",
+        DeadFriendOutline = new ColorSetting(Config.Bind("Outlines", "Friends dead", ColorSetting.Auto,
             $"Outline color of dead friends. With thickness 0, black dots are invisible in unexplored rooms. '{ColorSetting.Auto}' picks black or light gray, whichever stands out. {ColorHelp}"));
 
         try
