@@ -179,9 +179,9 @@ internal sealed class MapOverlay : MonoBehaviour
 
             // Difficulty 2 picks index 2, size 0.26 at height 0.15, and values beyond the table
             // clamp to its ends; a dot size setting of 80 gives a factor of 0.8.
-            int size = Mathf.Clamp((int)enemyParent.difficulty, 0, MonsterSize.Length - 1);
+            int tier = Mathf.Clamp((int)enemyParent.difficulty, 0, MonsterSize.Length - 1);
             Show(enemyParent, "Mappy Monster", position,
-                 MonsterSize[size], MonsterHeight[size], Plugin.MonsterColor, Plugin.MonsterOutline,
+                 MonsterSize[tier], MonsterHeight[tier], Plugin.MonsterColor, Plugin.MonsterOutline,
                  Plugin.MonsterDotSize.Value / 100f);
         }
     }
