@@ -41,7 +41,7 @@ internal sealed class MapOverlay : MonoBehaviour
     /// until a refresh passes it by.
     /// </summary>
     private readonly Dictionary<Object, Dot> dots = new();
-    private readonly List<Object> unused = new();
+    private readonly List<Object> stale = new();
     private readonly List<EnemyParent> enemies = new();
     private Map? map;
     private MapZoom? zoom;
@@ -143,10 +143,10 @@ internal sealed class MapOverlay : MonoBehaviour
 
         // Stale keys are gathered first because the dictionary cannot be changed while it is being
         // enumerated; a destroyed owner is never shown again, so its dot is removed here too.
-        unused.Clear();
+        stale.Clear();
         foreach (KeyValuePair<Object, Dot> entry in dots)
-            if (entry.Value.LastSeen != refreshId) unused.Add(entry.Key);
-        foreach (Object key in unused)
+            if (entry.Value.LastSeen != refreshId) stale.Add(entry.Key);
+        foreach (Object key in stale)
         {
             dots[key].Destroy();
             dots.Remove(key);
